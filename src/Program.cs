@@ -25,7 +25,7 @@ internal class Program
 
             if (string.IsNullOrWhiteSpace(sourceRootPath) || string.IsNullOrWhiteSpace(destinationRootPath) || string.IsNullOrWhiteSpace(providerId))
             {
-                Console.WriteLine("ERROR: SourceRootPath, DestinationRootPath, and ProviderId are required in App.config.");
+                Console.WriteLine("ERROR: SourceRootPath, DestinationRootPath, and ProviderId are required in appsettings.json.");
                 return;
             }
 
@@ -298,6 +298,8 @@ internal class Program
                 Console.WriteLine($"Processing Element Folder: {elementFolderName}");
 
                 CreateBackupFolderCopy(destinationElementFolder, backupRootFolderName);
+
+                DeleteDirectoryIfExists(destinationElementFolder);
 
                 CopyDirectory(sourceElementFolder, destinationElementFolder);
 
