@@ -124,10 +124,7 @@ internal class Program
                     continue;
                 }
 
-                int returnCode;
-                bool isNumericReturnCode = int.TryParse(returnFolderName, out returnCode);
-
-                if (!isNumericReturnCode || returnCode < 5000)
+                if (!int.TryParse(returnFolderName, out int returnCode) || returnCode < 5000)
                 {
                     string sourceXmlPath = Path.Combine(sourceReturnFolderPath, "TabelMapping.xml");
                     string destinationXmlPath = Path.Combine(destinationReturnFolderPath, "TabelMapping.xml");
